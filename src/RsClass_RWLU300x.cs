@@ -1412,7 +1412,7 @@ namespace BRIVOVAN
                     if (antenna_param_err.Length > 0)
                     {
                         response = "{\r\n" +
-                            "\"response\":0061\",\r\n" +
+                            "\"response\":\"0061\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + antenna_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -1422,7 +1422,7 @@ namespace BRIVOVAN
                         if (antenna_param_apply.Length == 0)
                         {
                             response = "{\r\n" +
-                                "\"response\":0061\",\r\n" +
+                                "\"response\":\"0061\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -1456,15 +1456,15 @@ namespace BRIVOVAN
                             if (Response_Data.Count >= 4)
                             {
                                 response = "{\r\n" +
-                                "\"response\":0\",\r\n" +
+                                "\"response\":\"0\",\r\n" +
                                 "\"message\":\"antenna_common_setconfig_success\",\r\n" + sendBytes + "\r\n" +
                                 "}";
                             }
                             else
                             {
                                 response = "{\r\n" +
-                                "\"response\":0062\",\r\n" +
-                                "\"message\":\"antenna_common_setting_ERROR_\",\r\n" +
+                                "\"response\":\"0062\",\r\n" +
+                                "\"message\":\"antenna_common_setting_ERROR_\"\r\n" +
 
                                 "}\r\n";
                             }
@@ -1527,7 +1527,7 @@ namespace BRIVOVAN
                     if (antenna_param_err.Length > 0)
                     {
                         response = "{\r\n" +
-                            "\"response\":0081\",\r\n" +
+                            "\"response\":\"0081\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + antenna_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -1539,7 +1539,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0081\",\r\n" +
+                                "\"response\":\"0081\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -1569,15 +1569,15 @@ namespace BRIVOVAN
                             if (Response_Data.Count >= 1)
                             {
                                 response = "{\r\n" +
-                                "\"response\":0\",\r\n" +
+                                "\"response\":\"0\",\r\n" +
                                 "\"message\":\"antenna_1_setconfig_success\",\r\n" + sendBytes + "\r\n" +
                                 "}";
                             }
                             else
                             {
                                 response = "{\r\n" +
-                                "\"response\":0082\",\r\n" +
-                                "\"message\":\"antenna_1_setting_ERROR_\",\r\n" +
+                                "\"response\":\"0082\",\r\n" +
+                                "\"message\":\"antenna_1_setting_ERROR_\"\r\n" +
                                 "}\r\n";
                             }
                         }
@@ -1589,7 +1589,7 @@ namespace BRIVOVAN
                     if (filter_param_err.Length > 0)
                     {
                         response = "{\r\n" +
-                            "\"response\":0091\",\r\n" +
+                            "\"response\":\"0091\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + filter_param_err + "\"\r\n" +
                             "}\r\n";
                         return (response);
@@ -1615,7 +1615,7 @@ namespace BRIVOVAN
 
 
                     response = "{\r\n"
-                        + "\"response\":0\",\r\n"
+                        + "\"response\":\"0\",\r\n"
                         + "\"message\":\"antenna_common_filter_" + filter_selected + "_getconfig_success\",\r\n"
                         + "\"filterstatus\":\"" + tmp_status + "\",\r\n"
                         + "\"f_session\":\"" + tmp_session + "\",\r\n"
@@ -1631,13 +1631,13 @@ namespace BRIVOVAN
                 case "010setconfig":
                     if (filter_param_err.Length == 0)
                     {
-                        response = "\"response\":0\",\r\n" +
+                        response = "\"response\":\"0\",\r\n" +
                             "\"message\":\"antenna_common_filter_" + filter_selected + "_setconfig_success\",\r\n";
 
                     }
                     else
                     {
-                        response = "\"response\":0101\",\r\n" +
+                        response = "\"response\":\"0101\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + filter_param_err + "\",\r\n";
                     }
 
@@ -1898,7 +1898,7 @@ namespace BRIVOVAN
 
                         inventory_param_err = inventory_param_err.Substring(0, inventory_param_err.Length - 1);
                         response = "{\r\n" +
-                            "\"response\":0121\",\r\n" +
+                            "\"response\":\"0121\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + inventory_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -1909,7 +1909,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0121\",\r\n" +
+                                "\"response\":\"0121\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -1928,7 +1928,7 @@ namespace BRIVOVAN
                                 }
                                 text = text.Remove(text.Length - 3);
                                 response = "{\r\n" +
-                                            "\"response\":0\",\r\n" +
+                                            "\"response\":\"0\",\r\n" +
                                             "\"message\":\"inventory_setconfig_success\",\r\n" +
                                             text + "\r\n" +
                                     "}";
@@ -2016,7 +2016,7 @@ namespace BRIVOVAN
                             {
                                 each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":" + taginfo[i].EPC + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
                             if (Inventory_conf["get_rssi_flg"] == 1)
                             {
                                 each = each + "\"x" + (i + 1).ToString("D3") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
@@ -2125,8 +2125,8 @@ namespace BRIVOVAN
                     header = header + "\"message\": \"inventory_start_1time_success\",\r\n";
                     header = header + "\"status\" : \"" + ReaderStatus + "\",\r\n";
                     header = header + "\"count\":\"" + cnt_N.ToString() + "\",\r\n";
-                    header = header + "\"overflow\":\"0\"\r\n";
-                    header = header + "\"set_counter\":\"" + set_counter.ToString() + "\"\r\n";
+                    header = header + "\"overflow\":\"0\",\r\n";
+                    header = header + "\"set_counter\":\"" + set_counter.ToString() + "\",\r\n";
 
   
 
@@ -2146,18 +2146,18 @@ namespace BRIVOVAN
                         {
                             if (Inventory_conf["get_id_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D4") + "\"id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D4") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
                             }
-                            each = each + "\"x" + (i + 1).ToString("D4") + "\"Epc\":" + taginfo[i].EPC + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D4") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
                             if (Inventory_conf["get_rssi_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D4") + "\"Rssi\":" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D4") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
                             }
                         }
                         Notification_Data.RemoveRange(0, cnt_N);
                     }
                     each += "}";
-                    response = header + each;
+                    response = (header + each).Replace(",\r\n}", "\r\n}");
                     break;
 
                 case "018clearlist":
@@ -2355,19 +2355,17 @@ namespace BRIVOVAN
                     {
                         SrlPrt.Close();
                         response = "{\r\n" +
-                            "\"response\":0\",\r\n" +
-                            "\"message\":\"serial_close_success\",\r\n" +
+                            "\"response\":\"0\",\r\n" +
+                            "\"message\":\"serial_close_success\"\r\n" +
                         "}";
                     }
                     else
                     {
                         response = "{\r\n" +
-                            "\"response\":0\",\r\n" +
-                            "\"message\":\"serial_close_already_closed\",\r\n" +
+                            "\"response\":\"0\",\r\n" +
+                            "\"message\":\"serial_close_already_closed\"\r\n" +
                         "}";
                     }
-
-                    SrlPrt = null;
 
                     break;
 
@@ -2406,23 +2404,23 @@ namespace BRIVOVAN
                     if (Response_Data.Count >= 1)
                     {
                         response = "{\r\n" +
-                        "\"response\":0\",\r\n" +
-                        "\"message\":\"module_reset_success\",\r\n" 
+                        "\"response\":\"0\",\r\n" +
+                        "\"message\":\"module_reset_success\"\r\n" 
                         + "}";
                     }
                     else
                     {
                         response = "{\r\n" +
-                        "\"response\":0042\",\r\n" +
-                        "\"message\":\"module_reset_ERROR\",\r\n" +
+                        "\"response\":\"0042\",\r\n" +
+                        "\"message\":\"module_reset_ERROR\"\r\n" +
                         "}";
                     }
                     break;
 
                 case "098beep_buzzer":
                     response = "{\r\n" +
-                    "\"response\":0\",\r\n" +
-                    "\"message\":\"beep_buzzer_success\",\r\n" 
+                    "\"response\":\"0\",\r\n" +
+                    "\"message\":\"beep_buzzer_success\"\r\n" 
                     + "}";
                     break;
 
@@ -3075,7 +3073,7 @@ namespace BRIVOVAN
 
                         access_param_err = access_param_err.Substring(0, access_param_err.Length - 1);
                         response = "{\r\n" +
-                            "\"response\":0221\",\r\n" +
+                            "\"response\":\"0221\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + access_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -3086,7 +3084,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0221\",\r\n" +
+                                "\"response\":\"0221\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -3105,7 +3103,7 @@ namespace BRIVOVAN
                                 }
                                 text = text.Remove(text.Length - 3);
                                 response = "{\r\n" +
-                                            "\"response\":0\",\r\n" +
+                                            "\"response\":\"0\",\r\n" +
                                             "\"message\":\"access_read_setconfig_success\",\r\n" +
                                             text + "\r\n" +
                                     "}";
@@ -3127,7 +3125,7 @@ namespace BRIVOVAN
 
                         access_param_err = access_param_err.Substring(0, access_param_err.Length - 1);
                         response = "{\r\n" +
-                            "\"response\":0321\",\r\n" +
+                            "\"response\":\"0321\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + access_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -3138,7 +3136,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0321\",\r\n" +
+                                "\"response\":\"0321\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -3161,7 +3159,7 @@ namespace BRIVOVAN
                                 }
                                 text = text.Remove(text.Length - 3);
                                 response = "{\r\n" +
-                                            "\"response\":0\",\r\n" +
+                                            "\"response\":\"0\",\r\n" +
                                             "\"message\":\"access_write_setconfig_success\",\r\n" +
                                             text + "\r\n" +
                                     "}";
@@ -3181,7 +3179,7 @@ namespace BRIVOVAN
 
                         access_param_err = access_param_err.Substring(0, access_param_err.Length - 1);
                         response = "{\r\n" +
-                            "\"response\":0421\",\r\n" +
+                            "\"response\":\"0421\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + access_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -3192,7 +3190,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0421\",\r\n" +
+                                "\"response\":\"0421\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -3211,7 +3209,7 @@ namespace BRIVOVAN
                                 }
                                 text = text.Remove(text.Length - 3);
                                 response = "{\r\n" +
-                                            "\"response\":0\",\r\n" +
+                                            "\"response\":\"0\",\r\n" +
                                             "\"message\":\"access_kill_setconfig_success\",\r\n" +
                                             text + "\r\n" +
                                     "}";
@@ -3233,7 +3231,7 @@ namespace BRIVOVAN
 
                         access_param_err = access_param_err.Substring(0, access_param_err.Length - 1);
                         response = "{\r\n" +
-                            "\"response\":0521\",\r\n" +
+                            "\"response\":\"0521\",\r\n" +
                             "\"message\":\"invalid_parameter_ERROR_in_" + access_param_err + "\"\r\n" +
                             "}\r\n";
                     }
@@ -3244,7 +3242,7 @@ namespace BRIVOVAN
                         {
 
                             response = "{\r\n" +
-                                "\"response\":0521\",\r\n" +
+                                "\"response\":\"0521\",\r\n" +
                                 "\"message\":\"invalid_parameter_ERROR\"\r\n" +
                             "}\r\n";
                         }
@@ -3283,9 +3281,10 @@ namespace BRIVOVAN
                                         text += "\"" + sp_apply_param[j] + "\":\"" + Lock_conf[sp_apply_param[j]].ToString() + "\",\r\n";
                                     }
                                 }
+                                text = text.Remove(text.Length - 3);
                                 response = "{\r\n" +
-                                            "\"response\":0\",\r\n" +
-                                            "\"message\":\"access_kill_setconfig_success\",\r\n" +
+                                            "\"response\":\"0\",\r\n" +
+                                            "\"message\":\"access_lock_setconfig_success\",\r\n" +
                                             text + "\r\n" +
                                     "}";
 
@@ -3466,10 +3465,10 @@ namespace BRIVOVAN
                             sp_apply_param = r_Response_Data[i].Split(',');
                             if (Inventory_conf["get_id_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "\"id\":\"" + Id_counter + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + Id_counter + "\",\r\n";
                                 Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "\"Epc\":" + sp_apply_param[0] + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + sp_apply_param[0] + "\",\r\n";
                             each = each + "\"x" + (i + 1).ToString("D3") + "AccessData\":\"" + sp_apply_param[1] + "\",\r\n";
                         }
                         r_Response_Data.RemoveRange(0, cnt_N);
@@ -3502,10 +3501,10 @@ namespace BRIVOVAN
                             sp_apply_param = w_Response_Data[i].Split(',');
                             if (Inventory_conf["get_id_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "\"id\":\"" + Id_counter + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + Id_counter + "\",\r\n";
                                 Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "\"Epc\":" + sp_apply_param[0] + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + sp_apply_param[0] + "\",\r\n";
                             each = each + "\"x" + (i + 1).ToString("D3") + "AccessData\":\"" + sp_apply_param[1] + "\",\r\n";
                         }
                         w_Response_Data.RemoveRange(0, cnt_N);
@@ -3538,10 +3537,10 @@ namespace BRIVOVAN
                             sp_apply_param = k_Response_Data[i].Split(',');
                             if (Inventory_conf["get_id_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "\"id\":\"" + Id_counter + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + Id_counter + "\",\r\n";
                                 Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "\"Epc\":" + sp_apply_param[0] + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + sp_apply_param[0] + "\",\r\n";
                             each = each + "\"x" + (i + 1).ToString("D3") + "AccessData\":\"" + sp_apply_param[1] + "\",\r\n";
                         }
                         k_Response_Data.RemoveRange(0, cnt_N);
@@ -3574,10 +3573,10 @@ namespace BRIVOVAN
                             sp_apply_param = l_Response_Data[i].Split(',');
                             if (Inventory_conf["get_id_flg"] == 1)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "\"id\":\"" + Id_counter + "\",\r\n";
+                                each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + Id_counter + "\",\r\n";
                                 Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "\"Epc\":" + sp_apply_param[0] + "\",\r\n";
+                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + sp_apply_param[0] + "\",\r\n";
                             each = each + "\"x" + (i + 1).ToString("D3") + "AccessData\":\"" + sp_apply_param[1] + "\",\r\n";
                         }
                         l_Response_Data.RemoveRange(0, cnt_N);
