@@ -4481,7 +4481,7 @@ namespace BRIVOVAN
                                             try
                                             {
                                                 Response_Data.Add(Str_Recv.Substring(response_index, item_length + 16));
-                                                Str_Recv = Str_Recv.Substring(response_index + item_length + 16);
+                                                Str_Recv = Str_Recv.Remove(response_index, item_length + 16);
                                             }
                                             catch (Exception ex)
                                             {

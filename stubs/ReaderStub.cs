@@ -250,9 +250,10 @@ namespace ReaderStub
         {
             Ack(0x3A);
             int rounds = (payload[5] << 8) | payload[6];
+            //新しいインベントリは動いているものに代わる
+            continuous = rounds == 0 ? payload : null;
             if (rounds == 0)
             {
-                continuous = payload;
                 new Thread(() =>
                 {
                     while (continuous == payload)
