@@ -3325,7 +3325,7 @@ namespace BRIVOVAN
                                         default:
                                             bit = 0;
                                             bit2 = 0;
-                                            break;
+                                            continue;
                                     }
 
                                     switch (item.Value)
@@ -3786,6 +3786,7 @@ namespace BRIVOVAN
         {
             Notification_Data.Clear();
             TargetEPC_List.Clear();
+            Read_comp = 0;
 
             String tx_string = "C0" + " " + "00" + " " + "08" + " " + "00" + " " + "00" + " " + "00" + " " + "0A";
             SerialSend(Generate_Tx_String("3A", tx_string));
@@ -4376,6 +4377,9 @@ namespace BRIVOVAN
             {
                 w_Response_Data.Clear();
             }
+            r_Response_Data.Clear();
+            k_Response_Data.Clear();
+            l_Response_Data.Clear();
 
             Flg_overflow = 0;
 
@@ -4428,7 +4432,14 @@ namespace BRIVOVAN
                      
                         if(ismainte == 0)
                         { 
-                            BytesToRead = SrlPrt.BytesToRead;
+                            try
+                            {
+                                BytesToRead = SrlPrt.BytesToRead;
+                            }
+                            catch (Exception ex)
+                            {   //受信中にポートが閉じられた
+                                continue;
+                            }
                             if (BytesToRead > 0)
                             {
                                 RecvStatus = 1;
@@ -4865,8 +4876,11 @@ namespace BRIVOVAN
                                 case "kill":
                                 case "lock":
                                     Thread.Sleep(50);
-                                    Process_Access_Method(slice_URL_data[3], slice_URL_data[4], Argument);
-                                    jsondata = Response_Access_Method(slice_URL_data[4]);
+                                    jsondata = Process_Access_Method(slice_URL_data[3], slice_URL_data[4], Argument);
+                                    if (jsondata.Equals("Process_Access_Method finished"))
+                                    {
+                                        jsondata = Response_Access_Method(slice_URL_data[4]);
+                                    }
                                     break;
 
                                 default:

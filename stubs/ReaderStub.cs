@@ -298,6 +298,10 @@ namespace ReaderStub
         //29/46/65/82: パスワード(4), EPC長(2), EPC, 残り
         private void Access(byte code, byte[] payload)
         {
+            if (code == 0x82)
+            {
+                Log("lock data " + Convert.ToHexString(payload.Skip(payload.Length - 3).ToArray()));
+            }
             byte[] password = payload.Take(4).ToArray();
             int n = (payload[4] << 8) | payload[5];
             byte[] epc = payload.Skip(6).Take(n).ToArray();
@@ -322,7 +326,6 @@ namespace ReaderStub
             }
             if (code == 0x82)
             {
-                Log("lock data " + Convert.ToHexString(rest));
                 Ack(code);
                 return;
             }

@@ -41,6 +41,13 @@ namespace Tests
             return path;
         }
 
+        // クラスを別のスタブのポートにつなぎ替える。
+        public static void UseStub(string path)
+        {
+            Call("/reader/module/099serial_close");
+            Api.InitHttpApi(path);
+        }
+
         public static JsonElement Call(string url)
         {
             string response = "";
