@@ -43,6 +43,8 @@ namespace Tests
         [Fact]
         public void WriteChangesTheBankAndAReadShowsIt()
         {
+            // 一回だけのインベントリの後でも、書き込みは自分のインベントリの終わりを待つ。
+            Reader.Call("/reader/inventory/017start_1time");
             Reader.Call("/reader/access/write/032setconfig?w_memorybank=3&w_start_word=1&w_writelen_word=2&w_writedata=12345678&w_access_password=0");
             Assert.Equal("12345678", Reader.Call("/reader/access/write/031getconfig").Get("w_writedata"));
             Assert.Equal("access_write_start_success", Reader.Message("/reader/access/write/033start"));

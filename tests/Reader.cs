@@ -22,6 +22,9 @@ namespace Tests
 
         static Reader()
         {
+            //クラスは受信ループとアクセスのループをスレッドプールで回し続けるので、
+            //テストのスレッドもプールから来るこの2コアの機械では、プールに余裕を持たせる。
+            ThreadPool.SetMinThreads(16, 16);
             Console.SetOut(Log);
             Api = new RsClass_RWLU300x();
             Path = StartStub(Tags);
