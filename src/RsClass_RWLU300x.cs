@@ -3325,7 +3325,7 @@ namespace BRIVOVAN
                                         default:
                                             bit = 0;
                                             bit2 = 0;
-                                            continue;
+                                            continue;//l_access_password と l_lockdata は条件ではない
                                     }
 
                                     switch (item.Value)

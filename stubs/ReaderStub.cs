@@ -115,14 +115,14 @@ namespace ReaderStub
                     continue;
                 }
                 buffer.AddRange(chunk.Take(n));
-                while (Take(buffer))
+                while (Consume(buffer))
                 {
                 }
             }
         }
 
         //バッファの先頭からフレームか文字列行を一つ取り出して処理する。取り出せたら true。
-        private bool Take(List<byte> buffer)
+        private bool Consume(List<byte> buffer)
         {
             if (buffer.Count == 0)
             {
