@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BRIVOVAN;
 using Xunit;
@@ -34,12 +35,25 @@ namespace Tests
         public void ContinuousInventoryListsTagsUntilStopped()
         {
             Reader.Call("/reader/inventory/012setconfig?get_id_flg=1&get_rssi_flg=1&get_tid_flg=1&stop_timer=0&stop_counter=0");
+            int start = Reader.LogMark();
             Assert.Equal("inventory_start_success", Reader.Message("/reader/inventory/013start"));
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
+            Assert.Equal("started_inventory", Reader.Message("/reader/inventory/015status"));
 
+            Assert.Equal("inventory_stop_success", Reader.Message("/reader/inventory/016stop"));
+            Thread.Sleep(300);
+            int mark = Reader.LogMark();
+            // このポートは一字ずつ読むので、止めた後も受け取り終えるまで待つ
+            Thread.Sleep(2000);
+            Assert.DoesNotContain("TX BB023A", Reader.LogSince(mark));
+
+            JsonElement status = Reader.Call("/reader/inventory/015status");
+            Assert.Equal("stopped", status.Get("message"));
             JsonElement list = Reader.Call("/reader/inventory/014getlist");
             int count = int.Parse(list.Get("count"));
-            Assert.True(count >= 3);
+            Assert.Equal(status.Get("count"), list.Get("count"));
+            // 停止の応答より先に届いていたタグも失われない
+            Assert.Equal(Regex.Matches(Reader.LogSince(start), "TX BB023A").Count, count);
             for (int i = 1; i <= count; i++)
             {
                 string x = "x" + i.ToString("D3");
@@ -50,16 +64,11 @@ namespace Tests
             }
             Assert.Equal(Grouped, Enumerable.Range(1, count).Select(i => list.Get("x" + i.ToString("D3") + "Epc")).Distinct().OrderBy(e => e));
 
-            JsonElement status = Reader.Call("/reader/inventory/015status");
-            Assert.Equal("started_inventory", status.Get("message"));
-            Assert.Equal(count.ToString(), status.Get("count_total"));
-
-            Assert.Equal("inventory_stop_success", Reader.Message("/reader/inventory/016stop"));
-            Thread.Sleep(300);
-            int mark = Reader.LogMark();
+            Reader.Call("/reader/inventory/013start");
             Thread.Sleep(500);
-            Assert.DoesNotContain("TX BB023A", Reader.LogSince(mark));
-
+            Reader.Call("/reader/inventory/016stop");
+            Thread.Sleep(2000);
+            Assert.NotEqual("0", Reader.Call("/reader/inventory/015status").Get("count"));
             Assert.Equal("inventory_clearlist_success", Reader.Message("/reader/inventory/018clearlist"));
             Assert.Equal("0", Reader.Call("/reader/inventory/014getlist").Get("count"));
         }
