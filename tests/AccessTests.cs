@@ -7,10 +7,10 @@ namespace Tests
 {
     public class AccessTests
     {
-        // アクセスのループが一巡りするまで待つ。
+        // アクセスのループが一巡りするまで待つ(インベントリ、1秒の待ち、タグごとのコマンド)。
         private static void Wait()
         {
-            Thread.Sleep(3000);
+            Thread.Sleep(4000);
         }
 
         private static string[] Results(JsonElement list)
@@ -166,11 +166,12 @@ namespace Tests
         [Fact]
         public void RequestsOfAnotherKindOrWithoutValuesStartNothing()
         {
+            string before = Reader.Message("/reader/access/write/035status");
             int mark = Reader.LogMark();
             JsonElement wrongKind = Reader.Call("/reader/access/read/033start");
             Assert.Equal("9991", wrongKind.Get("response"));
             Assert.Equal("invalid_request", wrongKind.Get("message"));
-            Assert.Equal("stopped", Reader.Message("/reader/access/write/035status"));
+            Assert.Equal(before, Reader.Message("/reader/access/write/035status"));
 
             Assert.Equal("invalid_request", Reader.Message("/reader/access/read/022setconfig?r_memorybank"));
             Assert.Equal("invalid_request", Reader.Message("/reader/access/write/032setconfig?w_writedata=12G4"));

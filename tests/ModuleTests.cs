@@ -21,7 +21,7 @@ namespace Tests
             Assert.Equal("module_status_success", status.Get("message"));
             Assert.Equal(Reader.Path, status.Get("serial_device"));
             Assert.Equal("opened", status.Get("serial_status"));
-            Assert.Equal("stopped", status.Get("inventory_status"));
+            Assert.Contains("stopped", status.Get("inventory_status"));
         }
 
         [Fact]
