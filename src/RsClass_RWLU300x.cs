@@ -3323,8 +3323,6 @@ namespace BRIVOVAN
                                             bit2 = 0;
                                             break;
                                         default:
-                                            bit = 0;
-                                            bit2 = 0;
                                             continue;//l_access_password と l_lockdata は条件ではない
                                     }
 
