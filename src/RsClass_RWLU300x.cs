@@ -434,6 +434,7 @@ namespace BRIVOVAN
 
 
                             TS_inventory_stopped = TimeNow;
+                            READ = 0;
                             WRITE = 0;
                             KILL = 0;
                             LOCK = 0;
@@ -461,6 +462,7 @@ namespace BRIVOVAN
                             SerialSend(Generate_Tx_String("37", null));
 
                             TS_inventory_stopped = TimeNow;
+                            READ = 0;
                             WRITE = 0;
                             KILL = 0;
                             LOCK = 0;
@@ -1800,6 +1802,7 @@ namespace BRIVOVAN
                     break;
 
                 case "016stop":
+                    READ = 0;
                     WRITE = 0;
                     KILL = 0;
                     LOCK = 0;
@@ -1987,47 +1990,50 @@ namespace BRIVOVAN
                     break;
 
                 case "014getlist":
-                    cnt_N = Notification_Data.Count();
-                    count_total = count_total + cnt_N;
-
-                    header = "{\r\n" +
-                            "\"response\":\"0\",\r\n";
-                    header = header + "\"message\": \"inventory_getlist_success\",\r\n";
-                    header = header + "\"status\" : \"" + ReaderStatus + "\",\r\n";
-                    header = header + "\"count\":\"" + cnt_N.ToString() + "\",\r\n";
-                    header = header + "\"overflow\":\"" + Flg_overflow.ToString() + "\",\r\n";
-                    header = header + "\"set_counter\":\"" + set_counter.ToString() + "\",\r\n";
-
-                    if (cnt_N > 0)
+                    lock (lockObj)
                     {
-                        TagData[] taginfo = new TagData[cnt_N];
+                        cnt_N = Notification_Data.Count();
+                        count_total = count_total + cnt_N;
 
-                        for (int i = 0; i < cnt_N; i++)
-                        {
-                            taginfo[i] = new TagData(Notification_Data[i]);
-                            taginfo[i].divide_data();
-                            taginfo[i].id = Id_counter;
-                            Id_counter++;
-                        }
+                        header = "{\r\n" +
+                                "\"response\":\"0\",\r\n";
+                        header = header + "\"message\": \"inventory_getlist_success\",\r\n";
+                        header = header + "\"status\" : \"" + ReaderStatus + "\",\r\n";
+                        header = header + "\"count\":\"" + cnt_N.ToString() + "\",\r\n";
+                        header = header + "\"overflow\":\"" + Flg_overflow.ToString() + "\",\r\n";
+                        header = header + "\"set_counter\":\"" + set_counter.ToString() + "\",\r\n";
 
-                        for (int i = 0; i < cnt_N; i++)
+                        if (cnt_N > 0)
                         {
-                            if (Inventory_conf["get_id_flg"] == 1)
+                            TagData[] taginfo = new TagData[cnt_N];
+
+                            for (int i = 0; i < cnt_N; i++)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
+                                taginfo[i] = new TagData(Notification_Data[i]);
+                                taginfo[i].divide_data();
+                                taginfo[i].id = Id_counter;
+                                Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
-                            if (Inventory_conf["get_rssi_flg"] == 1)
+
+                            for (int i = 0; i < cnt_N; i++)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
-                            }
-                            if (Inventory_conf["get_tid_flg"] == 1)
-                            {
-                                each = each + "\"x" + (i + 1).ToString("D3") + "TID\":\"" + taginfo[i].TID + "\",\r\n";
-                            }
+                                if (Inventory_conf["get_id_flg"] == 1)
+                                {
+                                    each = each + "\"x" + (i + 1).ToString("D3") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
+                                }
+                                each = each + "\"x" + (i + 1).ToString("D3") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
+                                if (Inventory_conf["get_rssi_flg"] == 1)
+                                {
+                                    each = each + "\"x" + (i + 1).ToString("D3") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
+                                }
+                                if (Inventory_conf["get_tid_flg"] == 1)
+                                {
+                                    each = each + "\"x" + (i + 1).ToString("D3") + "TID\":\"" + taginfo[i].TID + "\",\r\n";
+                                }
                             
+                            }
+                            Notification_Data.RemoveRange(0, cnt_N);
                         }
-                        Notification_Data.RemoveRange(0, cnt_N);
                     }
                     timeUtcNow = DateTimeOffset.UtcNow;
                     timestamp = (timeUtcNow.Ticks - DateTime.Parse("1970-01-01 00:00:00").Ticks) / 10;
@@ -2117,44 +2123,47 @@ namespace BRIVOVAN
                         }
                     }
 
-                    cnt_N = Notification_Data.Count();
-                    count_total = count_total + cnt_N;
+                    lock (lockObj)
+                    {
+                        cnt_N = Notification_Data.Count();
+                        count_total = count_total + cnt_N;
 
-                    header = "{\r\n" +
-                            "\"response\":\"0\",\r\n";
-                    header = header + "\"message\": \"inventory_start_1time_success\",\r\n";
-                    header = header + "\"status\" : \"" + ReaderStatus + "\",\r\n";
-                    header = header + "\"count\":\"" + cnt_N.ToString() + "\",\r\n";
-                    header = header + "\"overflow\":\"0\",\r\n";
-                    header = header + "\"set_counter\":\"" + set_counter.ToString() + "\",\r\n";
+                        header = "{\r\n" +
+                                "\"response\":\"0\",\r\n";
+                        header = header + "\"message\": \"inventory_start_1time_success\",\r\n";
+                        header = header + "\"status\" : \"" + ReaderStatus + "\",\r\n";
+                        header = header + "\"count\":\"" + cnt_N.ToString() + "\",\r\n";
+                        header = header + "\"overflow\":\"0\",\r\n";
+                        header = header + "\"set_counter\":\"" + set_counter.ToString() + "\",\r\n";
 
   
 
-                    if (cnt_N > 0)
-                    {
-                        TagData[] taginfo = new TagData[cnt_N];
-
-                        for (int i = 0; i < cnt_N; i++)
+                        if (cnt_N > 0)
                         {
-                            taginfo[i] = new TagData(Notification_Data[i]);
-                            taginfo[i].divide_data();
-                            taginfo[i].id = Id_counter;
-                            Id_counter++;
-                        }
+                            TagData[] taginfo = new TagData[cnt_N];
 
-                        for (int i = 0; i < cnt_N; i++)
-                        {
-                            if (Inventory_conf["get_id_flg"] == 1)
+                            for (int i = 0; i < cnt_N; i++)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D4") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
+                                taginfo[i] = new TagData(Notification_Data[i]);
+                                taginfo[i].divide_data();
+                                taginfo[i].id = Id_counter;
+                                Id_counter++;
                             }
-                            each = each + "\"x" + (i + 1).ToString("D4") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
-                            if (Inventory_conf["get_rssi_flg"] == 1)
+
+                            for (int i = 0; i < cnt_N; i++)
                             {
-                                each = each + "\"x" + (i + 1).ToString("D4") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
+                                if (Inventory_conf["get_id_flg"] == 1)
+                                {
+                                    each = each + "\"x" + (i + 1).ToString("D4") + "id\":\"" + taginfo[i].id.ToString() + "\",\r\n";
+                                }
+                                each = each + "\"x" + (i + 1).ToString("D4") + "Epc\":\"" + taginfo[i].EPC + "\",\r\n";
+                                if (Inventory_conf["get_rssi_flg"] == 1)
+                                {
+                                    each = each + "\"x" + (i + 1).ToString("D4") + "Rssi\":\"" + taginfo[i].RSSI.ToString("F0") + "\",\r\n";
+                                }
                             }
+                            Notification_Data.RemoveRange(0, cnt_N);
                         }
-                        Notification_Data.RemoveRange(0, cnt_N);
                     }
                     each += "}";
                     response = (header + each).Replace(",\r\n}", "\r\n}");
@@ -2798,6 +2807,10 @@ namespace BRIVOVAN
 
 
                 case "023start":
+                    if (READ == 1)
+                    {   //読み取りのループはもう動いている
+                        break;
+                    }
                     if (ReaderStatus.Contains("stopped"))
                     {
                         TS_inventory_started = 0;
@@ -2835,6 +2848,10 @@ namespace BRIVOVAN
 
 
                 case "033start":
+                    if (WRITE == 1)
+                    {   //書き込みのループはもう動いている
+                        break;
+                    }
                     if (ReaderStatus.Contains("stopped"))
                     {
                         TS_inventory_started = 0;
@@ -2870,6 +2887,10 @@ namespace BRIVOVAN
                     break;
 
                 case "043start":
+                    if (KILL == 1)
+                    {   //キルのループはもう動いている
+                        break;
+                    }
                     if (ReaderStatus.Contains("stopped"))
                     {
                         TS_inventory_started = 0;
@@ -2904,6 +2925,10 @@ namespace BRIVOVAN
                     break;
 
                 case "053start":
+                    if (LOCK == 1)
+                    {   //ロックのループはもう動いている
+                        break;
+                    }
                     if (ReaderStatus.Contains("stopped"))
                     {
                         TS_inventory_started = 0;
@@ -3790,12 +3815,13 @@ namespace BRIVOVAN
             SerialSend(Generate_Tx_String("3A", tx_string));
 
             long wait = GetTickCount();
+            long started = wait;
             while (true)
             {
                 if ((GetTickCount() - wait) >= 300)
                 {
-                    if (Read_comp == 1)
-                    {
+                    if (Read_comp == 1 || (GetTickCount() - started) >= 3000)
+                    {   //終わりの通知が届かなくても3秒で打ち切る
                         Read_comp = 0;
                         break;
                     }
@@ -3857,8 +3883,9 @@ namespace BRIVOVAN
                 SerialSend(Generate_Tx_String("82", tx_data));
 
 
-                while (Response_Data.Count < 1)
-                {
+                long wait = GetTickCount();
+                while (Response_Data.Count < 1 && (GetTickCount() - wait) < 1000)
+                {   //応答がなければ1秒で次のタグへ
                     Thread.Sleep(50);
                 }
                 if (Response_Data.Count >= 1)
@@ -3947,16 +3974,17 @@ namespace BRIVOVAN
                 tx_data = kill_pwd + " " + wordlen.ToString("X4").Insert((2), " ") + " " + epc;
                 SerialSend(Generate_Tx_String("65", tx_data));
 
-                while (Response_Data.Count < 1)
-                {
+                long wait = GetTickCount();
+                while (Response_Data.Count < 1 && (GetTickCount() - wait) < 1000)
+                {   //応答がなければ1秒で次のタグへ
                     Thread.Sleep(50);
                 }
 
-                if (Response_Data[0].Contains("BB01650001007E"))
+                if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB01650001007E"))
                 {
                     k_Response_Data.Add(data + "," + "KILL_SUCCESS");
                 }
-                else if (Response_Data[0].Contains("BB01FF0003"))
+                else if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB01FF0003"))
                 {
                     try
                     {
@@ -4054,16 +4082,17 @@ namespace BRIVOVAN
                 //共通
                 send = acc_pwd + " " + wordlen + " " + epc + " " + membank + " " + startaddr + " " + numofwords;
                 SerialSend(Generate_Tx_String("29", send));
-                while (Response_Data.Count < 1)
-                {
+                long wait = GetTickCount();
+                while (Response_Data.Count < 1 && (GetTickCount() - wait) < 1000)
+                {   //応答がなければ1秒で次のタグへ
                     Thread.Sleep(50);
                 }
-                if (Response_Data[0].Contains("BB0129"))
+                if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB0129"))
                 {
                     readdata = Response_Data[0].Substring(10, Response_Data[0].Length - 16);
                     r_Response_Data.Add(data + "," + "READ_SUCCESS_" + readdata);
                 }
-                else if (Response_Data[0].Contains("BB01FF0003"))
+                else if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB01FF0003"))
                 {
                   
                     try
@@ -4170,15 +4199,16 @@ namespace BRIVOVAN
 
                 SerialSend(Generate_Tx_String("46", send));
 
-                while (Response_Data.Count < 1)
-                {
+                long wait = GetTickCount();
+                while (Response_Data.Count < 1 && (GetTickCount() - wait) < 1000)
+                {   //応答がなければ1秒で次のタグへ
                     Thread.Sleep(50);
                 }
-                if (Response_Data[0].Contains("BB0146000100"))
+                if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB0146000100"))
                 {
                     w_Response_Data.Add(data + "," + "WRITE_SUCCESS");
                 }
-                else if (Response_Data[0].Contains("BB01FF0003"))
+                else if (Response_Data.Count >= 1 && Response_Data[0].Contains("BB01FF0003"))
                 {
                     try
                     {
@@ -4593,11 +4623,14 @@ namespace BRIVOVAN
                                         }
                                     }
 
-                                    if (Notification_Data.Count > MAX_NOTIFICATION_TAGS)
+                                    lock (lockObj)
                                     {
-                                        Flg_overflow = 1;
-                                        Notification_Data.RemoveRange(0, Notification_Data.Count - MAX_NOTIFICATION_TAGS);
+                                        if (Notification_Data.Count > MAX_NOTIFICATION_TAGS)
+                                        {
+                                            Flg_overflow = 1;
+                                            Notification_Data.RemoveRange(0, Notification_Data.Count - MAX_NOTIFICATION_TAGS);
 
+                                        }
                                     }
                                 }
 

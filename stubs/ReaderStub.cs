@@ -70,7 +70,8 @@ namespace ReaderStub
             new Program(args).Run();
         }
 
-        private Program(string[] args)
+        //Run しなければ、何も答えないリーダーになる
+        public Program(string[] args)
         {
             for (int i = 1; i < args.Length; i++)
             {

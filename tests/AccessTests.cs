@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -25,12 +26,16 @@ namespace Tests
             Assert.Equal("access_read_setconfig_success", set.Get("message"));
             Assert.Equal("4", Reader.Call("/reader/access/read/021getconfig").Get("r_readlen_word"));
 
+            int mark = Reader.LogMark();
             Assert.Equal("access_read_start_success", Reader.Message("/reader/access/read/023start"));
+            Assert.Equal("access_read_start_success_already_started", Reader.Message("/reader/access/read/023start"));
             Wait();
             Assert.Equal("started_access_read", Reader.Message("/reader/access/read/025status"));
             string[] results = Results(Reader.Call("/reader/access/read/024getlist"));
             Assert.StartsWith("access_read_stop_success", Reader.Message("/reader/access/read/026stop"));
             Wait();
+            // 二度目の開始でもループは一つ: インベントリのたびに各タグを一度ずつ読む
+            Assert.Matches("^(3A(29){3})+$", string.Concat(Regex.Matches(Reader.LogSince(mark), "RX BB00(3A|29)").Select(m => m.Groups[1].Value)));
 
             for (int i = 1; i <= 3; i++)
             {
@@ -38,6 +43,39 @@ namespace Tests
             }
             Assert.Equal("access_read_clearlist_success", Reader.Message("/reader/access/read/028clearlist"));
             Assert.Equal("0", Reader.Call("/reader/access/read/024getlist").Get("count"));
+        }
+
+        // 読み取りにも次のインベントリにも答えがなくても、ループは待ち続けずに先へ進む。
+        [Fact]
+        public void ReadGoesOnAfterTheReaderFallsSilent()
+        {
+            string path = Reader.StartStub("E20000000000000000000030");
+            Reader.UseStub(path);
+            try
+            {
+                int mark = Reader.LogMark();
+                Reader.Call("/reader/access/read/023start");
+                while (Regex.Matches(Reader.LogSince(mark), "TX BB023A00011F").Count < 2)
+                {
+                    Thread.Sleep(10);
+                }
+                // 二度目のインベントリを受け取り終えてから、読み取りを送る前に答えないポートへ
+                Thread.Sleep(600);
+                Reader.UseStub(Reader.StartSilentStub());
+                Reader.Call("/reader/access/read/028clearlist");
+                Thread.Sleep(4000);
+                Reader.UseStub(path);
+                Wait();
+                Wait();
+                string[] results = Results(Reader.Call("/reader/access/read/024getlist"));
+                Reader.Call("/reader/access/read/026stop");
+                Wait();
+                Assert.Contains("E20000000000000000000030 READ_SUCCESS_0000000000000000", results);
+            }
+            finally
+            {
+                Reader.UseStub(Reader.Path);
+            }
         }
 
         [Fact]

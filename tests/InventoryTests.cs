@@ -86,7 +86,18 @@ namespace Tests
             Thread.Sleep(1000);
             JsonElement status = Reader.Call("/reader/inventory/015status");
             Assert.Equal("stopped_by_stop_counter", status.Get("message"));
-            Reader.Call("/reader/inventory/012setconfig?stop_counter=0");
+
+            // 止める時間はアクセスの読み取りのループも止める
+            Reader.Call("/reader/inventory/012setconfig?stop_timer=2&stop_counter=0");
+            Reader.Call("/reader/access/read/023start");
+            Thread.Sleep(3000);
+            Assert.StartsWith("stopped", Reader.Message("/reader/access/read/025status"));
+            Thread.Sleep(4000);
+            int mark = Reader.LogMark();
+            Thread.Sleep(3000);
+            Assert.DoesNotContain("RX BB00", Reader.LogSince(mark));
+            Reader.Call("/reader/inventory/012setconfig?stop_timer=0&stop_counter=0");
+            Reader.Call("/reader/access/read/028clearlist");
         }
 
         [Fact]

@@ -44,6 +44,14 @@ namespace Tests
             return path;
         }
 
+        // 何も答えないリーダーのポートを作って、そのパスを返す。
+        public static string StartSilentStub()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "reader-stub-" + Environment.ProcessId + "-" + (++stubs));
+            new ReaderStub.Program(new[] { path });
+            return path;
+        }
+
         // クラスを別のスタブのポートにつなぎ替える。
         public static void UseStub(string path)
         {
