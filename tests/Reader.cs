@@ -34,7 +34,7 @@ namespace Tests
         // スタブを一つ起動して、そのポートのパスを返す。
         public static string StartStub(params string[] epcs)
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "reader-stub-" + Environment.ProcessId + "-" + (++stubs));
+            string path = StubPath();
             string[] args = new[] { path }.Concat(epcs).ToArray();
             new Thread(() => ReaderStub.Program.Main(args)) { IsBackground = true }.Start();
             while (!File.Exists(path))
@@ -47,9 +47,14 @@ namespace Tests
         // 何も答えないリーダーのポートを作って、そのパスを返す。
         public static string StartSilentStub()
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "reader-stub-" + Environment.ProcessId + "-" + (++stubs));
+            string path = StubPath();
             new ReaderStub.Program(new[] { path });
             return path;
+        }
+
+        private static string StubPath()
+        {
+            return System.IO.Path.Combine(System.IO.Path.GetTempPath(), "reader-stub-" + Environment.ProcessId + "-" + (++stubs));
         }
 
         // クラスを別のスタブのポートにつなぎ替える。
