@@ -3863,8 +3863,8 @@ namespace BRIVOVAN
             String tx_data = "";
             String lockdata = "";
             Int32 wordlen = 0;
-            String cmd_lockdata = "";
-            Int32 mask_err = 0;
+            String error_text = "";
+            Int32 error_code = 0;
             UInt32 accessPassword = Lock_conf["l_access_password"];
             String acc_pwd = accessPassword.ToString("X8");
             for (Int32 count = 2; count < acc_pwd.Length; acc_pwd = acc_pwd.Insert(count, " "), count += 3) ;
@@ -3898,54 +3898,54 @@ namespace BRIVOVAN
                     {
                         try
                         {
-                            mask_err = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
+                            error_code = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
                         }
                         catch
                         {
-                            mask_err = 255;
+                            error_code = 255;
                         }
 
-                        switch (mask_err)
+                        switch (error_code)
                         {
                             case 0x03:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0103_Specified_memory_location_does_not_exist_of_the_PC_value_is_not_supported_by_the_tag";
                                 last_err_code = 0x0103;
                                 break;
                             case 0x04:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0104_Specified_memory_location_is_locked_and_or_parmalocked_and_is_not_writable";
                                 last_err_code = 0x0104;
                                 break;
                             case 0x0b:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_010b_Tag_has_insufficient_power_to_perform_the_memory_write";
                                 last_err_code = 0x010b;
                                 break;
 
                             case 0x80:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0003_No_tag_reply";
                                 last_err_code = 0x0003;
                                 break;
                             case 0x81:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0006_Tag_lost";
                                 last_err_code = 0x0006;
                                 break;
                             case 0x82:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0004_Invalid_password";
                                 last_err_code = 0x0004;
                                 break;
 
                             default:
-                                cmd_lockdata = "" +
+                                error_text = "" +
                                 "_0100_General_error_catch-all_for_errors_not_covered_by_codes";
                                 last_err_code = 0x0100;
                                 break;
                         }
-                        l_Response_Data.Add(data + "," + "LOCK_ERROR" + cmd_lockdata);
+                        l_Response_Data.Add(data + "," + "LOCK_ERROR" + error_text);
                     }
                     Response_Data.Clear();
                 }
@@ -3962,8 +3962,8 @@ namespace BRIVOVAN
             for (Int32 count = 2; count < kill_pwd.Length; kill_pwd = kill_pwd.Insert(count, " "), count += 3) ;
 
             Int32 wordlen = 0;
-            Int32 mask_err;
-            String cmd_killdata;
+            Int32 error_code;
+            String error_text;
 
             foreach (String data in TargetEPC_List)
             {
@@ -3988,53 +3988,53 @@ namespace BRIVOVAN
                 {
                     try
                     {
-                        mask_err = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
+                        error_code = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
                     }
                     catch
                     {
-                        mask_err = 255;
+                        error_code = 255;
                     }
 
-                    switch (mask_err)
+                    switch (error_code)
                     {
                         case 0x03:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0103_Specified_memory_location_does_not_exist_of_the_PC_value_is_not_supported_by_the_tag";
                             last_err_code = 0x0103;
                             break;
                         case 0x04:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0104_Specified_memory_location_is_locked_and_or_parmalocked_and_is_not_writable";
                             last_err_code = 0x0104;
                             break;
                         case 0x0b:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_010b_Tag_has_insufficient_power_to_perform_the_memory_write";
                             last_err_code = 0x010b;
                             break;
                         case 0x80:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0003_No_tag_reply";
                             last_err_code = 0x0003;
                             break;
                         case 0x81:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0006_Tag_lost";
                             last_err_code = 0x0006;
                             break;
                         case 0x82:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0004_Invalid_password";
                             last_err_code = 0x0004;
                             break;
 
                         default:
-                            cmd_killdata = "" +
+                            error_text = "" +
                             "_0100_General_error_catch-all_for_errors_not_covered_by_codes";
                             last_err_code = 0x0100;
                             break;
                     }
-                    k_Response_Data.Add(data + "," + "KILL_ERROR" + cmd_killdata);
+                    k_Response_Data.Add(data + "," + "KILL_ERROR" + error_text);
                     err_count++;
                 }
 
@@ -4063,8 +4063,8 @@ namespace BRIVOVAN
             UInt32 r_accessPassword = Read_conf["r_access_password"];
             String acc_pwd = r_accessPassword.ToString("X8");
 
-            int mask_err;
-            String cmd_readdata;
+            int error_code;
+            String error_text;
 
             membank = Read_conf["r_memorybank"].ToString("X2");
             startaddr = Read_conf["r_start_word"].ToString("X4").Insert((2), " ");
@@ -4097,54 +4097,54 @@ namespace BRIVOVAN
                   
                     try
                     {
-                        mask_err = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
+                        error_code = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
                     }
                     catch
                     {
-                        mask_err = 255;
+                        error_code = 255;
                     }
 
-                    switch (mask_err)
+                    switch (error_code)
                     {
                         case 0x03:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0103_Specified_memory_location_does_not_exist_of_the_PC_value_is_not_supported_by_the_tag";
                             last_err_code = 0x0103;
                             break;
                         case 0x04:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0104_Specified_memory_location_is_locked_and_or_parmalocked_and_is_not_writable";
                             last_err_code = 0x0104;
                             break;
                         case 0x0b:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_010b_Tag_has_insufficient_power_to_perform_the_memory_write";
                             last_err_code = 0x010b;
                             break;
 
                         case 0x80:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0003_No_tag_reply";
                             last_err_code = 0x0003;
                             break;
                         case 0x81:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0006_Tag_lost";
                             last_err_code = 0x0006;
                             break;
                         case 0x82:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0004_Invalid_password";
                             last_err_code = 0x0004;
                             break;
 
                         default:
-                            cmd_readdata = "" +
+                            error_text = "" +
                             "_0100_General_error_catch-all_for_errors_not_covered_by_codes";
                             last_err_code = 0x0100;
                             break;
                     }
-                    r_Response_Data.Add(data + "," + "READ_ERROR" + cmd_readdata);
+                    r_Response_Data.Add(data + "," + "READ_ERROR" + error_text);
                     err_count++;
                 }
                 Response_Data.Clear();
@@ -4164,8 +4164,8 @@ namespace BRIVOVAN
             String writedata = w_writedata;
 
             Int32 wordlen = 0;
-            Int32 mask_err;
-            String cmd_writedata = "";
+            Int32 error_code;
+            String error_text = "";
 
             String membank;
             String startaddr;
@@ -4212,54 +4212,54 @@ namespace BRIVOVAN
                 {
                     try
                     {
-                        mask_err = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
+                        error_code = Convert.ToInt16(Response_Data[0].Substring(14, 2), 16);
                     }
                     catch
                     {
-                        mask_err = 255;
+                        error_code = 255;
                     }
 
-                    switch (mask_err)
+                    switch (error_code)
                     {
                         case 0x03:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0103_Specified_memory_location_does_not_exist_of_the_PC_value_is_not_supported_by_the_tag";
                             last_err_code = 0x0103;
                             break;
                         case 0x04:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0104_Specified_memory_location_is_locked_and_or_parmalocked_and_is_not_writable";
                             last_err_code = 0x0104;
                             break;
                         case 0x0b:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_010b_Tag_has_insufficient_power_to_perform_the_memory_write";
                             last_err_code = 0x010b;
                             break;
 
                         case 0x80:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0003_No_tag_reply";
                             last_err_code = 0x0003;
                             break;
                         case 0x81:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0006_Tag_lost";
                             last_err_code = 0x0006;
                             break;
                         case 0x82:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0004_Invalid_password";
                             last_err_code = 0x0004;
                             break;
 
                         default:
-                            cmd_writedata = "" +
+                            error_text = "" +
                             "_0100_General_error_catch-all_for_errors_not_covered_by_codes";
                             last_err_code = 0x0100;
                             break;
                     }
-                    w_Response_Data.Add(data + "," + "WRITE_ERROR" + cmd_writedata);
+                    w_Response_Data.Add(data + "," + "WRITE_ERROR" + error_text);
                     err_count++;
                 }
                 wordlen = buffer;
