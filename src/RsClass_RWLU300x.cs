@@ -1267,9 +1267,6 @@ namespace BRIVOVAN
             short tmp_action = 255;
             short tmp_startbit = 255;
 
-            var rf_channel_table = new Dictionary<int, int>
-                     { { 0, 0 }, {24, 5}, {25, 6}, {26, 7}, {27, 8}, {28, 9}, {30, 10},{31,11},{32,12},{33,13},{34,14},{35,15},{36,16} };
-
             String tmp_mask = "";
             short tmp_masklen = 255;
 
@@ -1281,10 +1278,10 @@ namespace BRIVOVAN
             {
                 //Common antenna
                 case "005getconfig":
-                    int dw = 0;
-                    int cs = 0;
-                    int ans = 0;
-                    int ant_q = 0;
+                    int query_response = 0;
+                    int channel_response = 0;
+                    int anticollision_response = 0;
+                    int inventory_params_response = 0;
 
                     curtime = GetTickCount();
                     while (true)
@@ -1299,25 +1296,25 @@ namespace BRIVOVAN
                             switch (Response_Data[i].Substring(0, 6))
                             {
                                 case "BB010D":
-                                    dw = i;
+                                    query_response = i;
                                     break;
                                 case "BB0111":
-                                    cs = i;
+                                    channel_response = i;
                                     break;
                                 case "BB0134":
-                                    ans = i;
+                                    anticollision_response = i;
                                     break;
                                 case "BB0113":
-                                    ant_q = i;
+                                    inventory_params_response = i;
                                     break;
                                 default:
                                     break;
                             }
                         }
 
-                        inv_session = Convert.ToInt32(Response_Data[dw].Substring(10, 2), 16) & 0x03;//0-1byte
+                        inv_session = Convert.ToInt32(Response_Data[query_response].Substring(10, 2), 16) & 0x03;//0-1byte
 
-                        Int32 temp = Convert.ToInt32(Response_Data[dw].Substring(12, 2), 16);
+                        Int32 temp = Convert.ToInt32(Response_Data[query_response].Substring(12, 2), 16);
                         inv_q_value = ((temp >> 3) & 0x0F);              //1byte (2-4)
                         inv_target = (temp >> 7);
                         inv_toggle = temp & 0x07;
@@ -1347,10 +1344,10 @@ namespace BRIVOVAN
                         }
 
 
-                        inv_channelindex = Convert.ToInt32(Response_Data[cs].Substring(10, 2), 16);//3byte
-                        int channelvalue = rf_channel_table[inv_channelindex];
+                        inv_channelindex = Convert.ToInt32(Response_Data[channel_response].Substring(10, 2), 16);//3byte
+                        int channelvalue = rf_channel_table_r[inv_channelindex];
 
-                        inv_mode = Convert.ToInt32(Response_Data[ans].Substring(10, 2), 16);//3byte
+                        inv_mode = Convert.ToInt32(Response_Data[anticollision_response].Substring(10, 2), 16);//3byte
 
                         switch (inv_mode)
                         {
@@ -1373,15 +1370,15 @@ namespace BRIVOVAN
 
                         try
                         {
-                            inv_max_q = Convert.ToInt32(Response_Data[ans].Substring(14, 2), 16);
-                            inv_min_q = Convert.ToInt32(Response_Data[ans].Substring(16, 2), 16);
+                            inv_max_q = Convert.ToInt32(Response_Data[anticollision_response].Substring(14, 2), 16);
+                            inv_min_q = Convert.ToInt32(Response_Data[anticollision_response].Substring(16, 2), 16);
                         }
                         catch (Exception E)
                         {
 
                         }
 
-                        if (Convert.ToInt16(Response_Data[ant_q].Substring(26, 2)) == 1)
+                        if (Convert.ToInt16(Response_Data[inventory_params_response].Substring(26, 2)) == 1)
                         {
                             freq_hopping = "enabled";
                         }
