@@ -498,7 +498,6 @@ namespace BRIVOVAN
             int dynamic_q = 0;
             double population_log;
             string tx_string;
-            string f_mask_cmd;
             Boolean ac_nochange = false;
 
 
@@ -877,30 +876,21 @@ namespace BRIVOVAN
 
                         cmd_tx.Add(Generate_Tx_String("0E", "C" + inv_session.ToString("X") + " " + (inv_target + inv_q_value + inv_toggle).ToString("X2")));
 
-                        if (inv_channelindex == 0)
-                        {
-                            tx_string = "01 90 00 64 00 0A FD 08 01 02 00";//hoping setting ch1-37
-                        }
-                        else
-                        {
-                            tx_string = "01 90 00 64 00 0A FD 08 00 01 00";//hoping setting ch1-37
-                        }
                         if (inv_channelindex != 0)
                         {
-                            f_mask_cmd = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
+                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                    + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                    + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
                                    + " FD 08 00 01 00";
                         }
                         else
                         {
-                            f_mask_cmd = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
+                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                     + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                     + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
                                     + " FD 08 01 02 00";
                         }
 
-                        tx_string = f_mask_cmd;
 
                         cmd_tx.Add(Generate_Tx_String("14", tx_string));//Inventory_Params Setting
 
@@ -1002,20 +992,19 @@ namespace BRIVOVAN
 
                     if (Antenna_conf["channelindex"] == 0)
                     {
-                        f_mask_cmd = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
+                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                       + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                       + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
                                       + " FD 08 01 02 00";
                     }
                     else
                     {
-                        f_mask_cmd = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
+                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                        + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
                                        + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
                                        + " FD 08 00 01 00";
                     }
 
-                    tx_string = f_mask_cmd;
 
                     cmd_tx.Add(Generate_Tx_String("14", tx_string));//Inventory_Params Setting
 
@@ -1259,7 +1248,7 @@ namespace BRIVOVAN
             String toggle_mode = "";
             String anticollision_mode = "";
             String freq_hopping = "";
-            String sendBytes = "";
+            String applied_text = "";
             long curtime;
             short tmp_status = 255;
             short tmp_session = 255;
@@ -1407,7 +1396,7 @@ namespace BRIVOVAN
                     break;
 
                 case "006setconfig":
-                    sendBytes = "";
+                    applied_text = "";
                     if (antenna_param_err.Length > 0)
                     {
                         response = "{\r\n" +
@@ -1435,14 +1424,14 @@ namespace BRIVOVAN
                                     {
                                         if (e != "" && e != "channelindex")
                                         {
-                                            sendBytes += "\"" + e + "\":\"" + Antenna_conf[e].ToString() + "\",\r\n";
+                                            applied_text += "\"" + e + "\":\"" + Antenna_conf[e].ToString() + "\",\r\n";
                                         }
                                         else if (e == "channelindex")
                                         {
-                                            sendBytes += "\"" + e + "\":\"" + rf_channel_table_r[Antenna_conf[e]].ToString() + "\",\r\n";
+                                            applied_text += "\"" + e + "\":\"" + rf_channel_table_r[Antenna_conf[e]].ToString() + "\",\r\n";
                                         }
                                     }
-                                    sendBytes = sendBytes.Remove(sendBytes.Length - 3);
+                                    applied_text = applied_text.Remove(applied_text.Length - 3);
                                 }
 
                             }
@@ -1456,7 +1445,7 @@ namespace BRIVOVAN
                             {
                                 response = "{\r\n" +
                                 "\"response\":\"0\",\r\n" +
-                                "\"message\":\"antenna_common_setconfig_success\",\r\n" + sendBytes + "\r\n" +
+                                "\"message\":\"antenna_common_setconfig_success\",\r\n" + applied_text + "\r\n" +
                                 "}";
                             }
                             else
@@ -1522,7 +1511,7 @@ namespace BRIVOVAN
                     break;
 
                 case "008setconfig":
-                    sendBytes = "";
+                    applied_text = "";
                     if (antenna_param_err.Length > 0)
                     {
                         response = "{\r\n" +
@@ -1552,10 +1541,10 @@ namespace BRIVOVAN
                                     {
                                         if ((e != ""))
                                         {
-                                            sendBytes += "\"" + e + "\":\"" + Antenna_conf[e].ToString() + "\",\r\n";
+                                            applied_text += "\"" + e + "\":\"" + Antenna_conf[e].ToString() + "\",\r\n";
                                         }
                                     }
-                                    sendBytes = sendBytes.Remove(sendBytes.Length - 3);
+                                    applied_text = applied_text.Remove(applied_text.Length - 3);
                                 }
 
                             }
@@ -1569,7 +1558,7 @@ namespace BRIVOVAN
                             {
                                 response = "{\r\n" +
                                 "\"response\":\"0\",\r\n" +
-                                "\"message\":\"antenna_1_setconfig_success\",\r\n" + sendBytes + "\r\n" +
+                                "\"message\":\"antenna_1_setconfig_success\",\r\n" + applied_text + "\r\n" +
                                 "}";
                             }
                             else
@@ -3312,11 +3301,11 @@ namespace BRIVOVAN
 
 
                                 //マスク設定
-                                //int bit [20-11]
-                                var bit = 0;
-                                int bit2 = 0;
-                                uint to_bit = 0;
-                                uint to_bit2 = 0;
+                                //int mask_shift [20-11]
+                                int mask_shift = 0;
+                                int action_shift = 0;
+                                uint mask_bits = 0;
+                                uint action_bits = 0;
                                 uint to_lockdata;
                                 to_lockdata = 0;
                                 Lock_conf["l_lockdata"] = 0;
@@ -3325,24 +3314,24 @@ namespace BRIVOVAN
                                     switch (item.Key)
                                     {
                                         case "l_memory_kill":
-                                            bit = 18;
-                                            bit2 = 8;
+                                            mask_shift = 18;
+                                            action_shift = 8;
                                             break;
                                         case "l_memory_access":
-                                            bit = 16;
-                                            bit2 = 6;
+                                            mask_shift = 16;
+                                            action_shift = 6;
                                             break;
                                         case "l_memory_epc":
-                                            bit = 14;
-                                            bit2 = 4;
+                                            mask_shift = 14;
+                                            action_shift = 4;
                                             break;
                                         case "l_memory_tid":
-                                            bit = 12;
-                                            bit2 = 2;
+                                            mask_shift = 12;
+                                            action_shift = 2;
                                             break;
                                         case "l_memory_user":
-                                            bit = 10;
-                                            bit2 = 0;
+                                            mask_shift = 10;
+                                            action_shift = 0;
                                             break;
                                         default:
                                             continue;//l_access_password と l_lockdata は条件ではない
@@ -3351,33 +3340,33 @@ namespace BRIVOVAN
                                     switch (item.Value)
                                     {
                                         case 0: //no_change
-                                            to_bit = 0;
-                                            to_bit2 = 0;
+                                            mask_bits = 0;
+                                            action_bits = 0;
                                             break;
                                         case 1: //unlock
-                                            to_bit = 2;
-                                            to_bit2 = 0;
+                                            mask_bits = 2;
+                                            action_bits = 0;
                                             break;
                                         case 2: //lock
-                                            to_bit = 2;
-                                            to_bit2 = 2;
+                                            mask_bits = 2;
+                                            action_bits = 2;
                                             break;
                                         case 3: //perma_unlock
-                                            to_bit = 1;
-                                            to_bit2 = 0;
+                                            mask_bits = 1;
+                                            action_bits = 0;
                                             break;
                                         case 4: //perma_lock
-                                            to_bit = 1;
-                                            to_bit2 = 1;
+                                            mask_bits = 1;
+                                            action_bits = 1;
                                             break;
 
                                         default: //no_change
-                                            to_bit = 0;
-                                            to_bit2 = 0;
+                                            mask_bits = 0;
+                                            action_bits = 0;
                                             break;
                                     }
 
-                                    to_lockdata = to_lockdata + (to_bit << bit) + (to_bit2 << bit2);
+                                    to_lockdata = to_lockdata + (mask_bits << mask_shift) + (action_bits << action_shift);
                                 }
                                 Lock_conf["l_lockdata"] = to_lockdata;
                             }
@@ -4446,7 +4435,7 @@ namespace BRIVOVAN
             int item_length = 0;
             String calc_crc = "";
             String recv_crc = "";
-            String epc = "";
+            String crc_data = "";
             while (true)
             {
 
@@ -4574,18 +4563,18 @@ namespace BRIVOVAN
                                                     try
                                                     {
                                                         recv_crc = Str_Recv.Substring((notification_index + item_length + 12), 4).Insert((2), " ");
-                                                        epc = Str_Recv.Substring((notification_index + 2), (item_length + 10));
+                                                        crc_data = Str_Recv.Substring((notification_index + 2), (item_length + 10));
                                                     }
                                                     catch (Exception ex)
                                                     {
                                                         recv_crc = "00 00";
-                                                        epc = "FF FF";
+                                                        crc_data = "FF FF";
                                                     }
            
-                                                    for (var i = 2; i < epc.Length; epc = epc.Insert(i, " "), i += 3) ;
+                                                    for (var i = 2; i < crc_data.Length; crc_data = crc_data.Insert(i, " "), i += 3) ;
 
       
-                                                    calc_crc = CalcCRC16(Gen_input_crcdata(epc));
+                                                    calc_crc = CalcCRC16(Gen_input_crcdata(crc_data));
                                                     if (calc_crc.Equals(recv_crc))
                                                     {
                                                         try
