@@ -517,7 +517,7 @@ namespace BRIVOVAN
 
             field.Clear();
 
-            if ((Parameter != null))
+            if (Parameter != null)
             {
                 foreach (string pair in Parameter.Split('&'))
                 {
@@ -878,16 +878,16 @@ namespace BRIVOVAN
 
                         if (inv_channelindex != 0)
                         {
-                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                   + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                   + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
+                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                   + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                   + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert(2, " ")
                                    + " FD 08 00 01 00";
                         }
                         else
                         {
-                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                    + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                    + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
+                            tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                    + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                    + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert(2, " ")
                                     + " FD 08 01 02 00";
                         }
 
@@ -932,7 +932,7 @@ namespace BRIVOVAN
                             antenna_param_apply += "powerlevel" + ",";
 
                             tx_string = inv_powerlevel.ToString("X4");
-                            tx_string = tx_string.Insert((2), " ");
+                            tx_string = tx_string.Insert(2, " ");
                             cmd_tx.Add(Generate_Tx_String("16", tx_string));//Powerlevel Setting
                             Antenna_conf["powerlevel"] = inv_powerlevel;
                             set_counter++;
@@ -992,16 +992,16 @@ namespace BRIVOVAN
 
                     if (Antenna_conf["channelindex"] == 0)
                     {
-                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                      + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                      + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
+                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                      + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                      + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert(2, " ")
                                       + " FD 08 01 02 00";
                     }
                     else
                     {
-                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                       + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert((2), " ") + " "
-                                       + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert((2), " ")
+                        tx_string = Convert.ToString(Antenna_conf["dwelltime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                       + Convert.ToString(Antenna_conf["idletime"], 16).PadLeft(4, '0').Insert(2, " ") + " "
+                                       + Convert.ToString(Antenna_conf["carriersensetime"], 16).PadLeft(4, '0').Insert(2, " ")
                                        + " FD 08 00 01 00";
                     }
 
@@ -1023,7 +1023,7 @@ namespace BRIVOVAN
                         }
                         else
                         {
-                            filter_selected = (Int16)field["number"];
+                            filter_selected = field["number"];
                             cmd_tx.Add(Generate_Tx_String("8E", null));
                         }
                     }
@@ -1058,7 +1058,7 @@ namespace BRIVOVAN
                         }
                         else
                         {
-                            filter_selected = (Int16)field["number"];
+                            filter_selected = field["number"];
 
                             tmp_status = filterSettings[filter_selected].status;
                             tmp_session = filterSettings[filter_selected].session;
@@ -1198,7 +1198,7 @@ namespace BRIVOVAN
                         filterSettings[filter_selected].masklen = tmp_masklen;
 
                         tx_string = filter_selected.ToString("X2") + " " + tmp_session.ToString("X2") + " " + tmp_action.ToString("X2") + " " + tmp_memory.ToString("X2") + " " +
-                            tmp_startbit.ToString("X4").Insert((2), " ") + " " + tmp_masklen.ToString("X2") + " " + tmp_mask;
+                            tmp_startbit.ToString("X4").Insert(2, " ") + " " + tmp_masklen.ToString("X2") + " " + tmp_mask;
 
                         cmd_tx.Add(Generate_Tx_String("AF", tx_string));//Filtering Setting
 
@@ -1593,13 +1593,13 @@ namespace BRIVOVAN
 
                     //filter_selectedの値は1～8の値しか取らないことが保証されている。
                     //filter_selected変数はFilting Setのインデックス指定に使用する
-                    tmp_status = (short)filterSettings[filter_selected].status;
-                    tmp_session = (short)filterSettings[filter_selected].session;
-                    tmp_memory = (short)filterSettings[filter_selected].memory;
-                    tmp_action = (short)filterSettings[filter_selected].action;
-                    tmp_startbit = (short)filterSettings[filter_selected].startbit;
+                    tmp_status = filterSettings[filter_selected].status;
+                    tmp_session = filterSettings[filter_selected].session;
+                    tmp_memory = filterSettings[filter_selected].memory;
+                    tmp_action = filterSettings[filter_selected].action;
+                    tmp_startbit = filterSettings[filter_selected].startbit;
                     tmp_mask = filterSettings[filter_selected].mask;
-                    tmp_masklen = (short)filterSettings[filter_selected].masklen;
+                    tmp_masklen = filterSettings[filter_selected].masklen;
 
 
                     response = "{\r\n"
@@ -1630,13 +1630,13 @@ namespace BRIVOVAN
                     }
 
                     //filter_selected変数はFilting Setのインデックス指定に使用する
-                    tmp_status = (short)filterSettings[filter_selected].status;
-                    tmp_session = (short)filterSettings[filter_selected].session;
-                    tmp_memory = (short)filterSettings[filter_selected].memory;
-                    tmp_action = (short)filterSettings[filter_selected].action;
-                    tmp_startbit = (short)filterSettings[filter_selected].startbit;
+                    tmp_status = filterSettings[filter_selected].status;
+                    tmp_session = filterSettings[filter_selected].session;
+                    tmp_memory = filterSettings[filter_selected].memory;
+                    tmp_action = filterSettings[filter_selected].action;
+                    tmp_startbit = filterSettings[filter_selected].startbit;
                     tmp_mask = filterSettings[filter_selected].mask;
-                    tmp_masklen = (short)filterSettings[filter_selected].masklen;
+                    tmp_masklen = filterSettings[filter_selected].masklen;
 
 
                     response = "{\r\n"
@@ -1676,7 +1676,7 @@ namespace BRIVOVAN
             int use_stopcounter = Inventory_conf["stop_counter"];
             long wait_time = 0;
 
-            if ((Parameter != null))
+            if (Parameter != null)
             {
                 foreach (string pair in Parameter.Split('&'))
                 {
@@ -2465,7 +2465,7 @@ namespace BRIVOVAN
                     break;
             }
 
-            if ((Parameter != null))
+            if (Parameter != null)
             {
                 foreach (string pair in Parameter.Split('&'))
                 {
@@ -3957,7 +3957,7 @@ namespace BRIVOVAN
                 String epc = data;
                 for (Int32 count = 2; count < epc.Length; epc = epc.Insert(count, " "), count += 3)
                         ;
-                tx_data = kill_pwd + " " + wordlen.ToString("X4").Insert((2), " ") + " " + epc;
+                tx_data = kill_pwd + " " + wordlen.ToString("X4").Insert(2, " ") + " " + epc;
                 SerialSend(Generate_Tx_String("65", tx_data));
 
                 long wait = GetTickCount();
@@ -4053,8 +4053,8 @@ namespace BRIVOVAN
             String error_text;
 
             membank = Read_conf["r_memorybank"].ToString("X2");
-            startaddr = Read_conf["r_start_word"].ToString("X4").Insert((2), " ");
-            numofwords = Read_conf["r_readlen_word"].ToString("X4").Insert((2), " ");
+            startaddr = Read_conf["r_start_word"].ToString("X4").Insert(2, " ");
+            numofwords = Read_conf["r_readlen_word"].ToString("X4").Insert(2, " ");
 
             //Password
             for (Int32 count = 2; count < acc_pwd.Length; acc_pwd = acc_pwd.Insert(count, " "), count += 3) ;
@@ -4062,7 +4062,7 @@ namespace BRIVOVAN
             foreach (String data in TargetEPC_List)
             {
                 String epc = data;
-                String wordlen = (epc.Length / 2).ToString("X4").Insert((2), " ");
+                String wordlen = (epc.Length / 2).ToString("X4").Insert(2, " ");
                 for (Int32 count = 2; count < epc.Length; epc = epc.Insert(count, " "), count += 3) ;
 
                 //共通
@@ -4170,15 +4170,15 @@ namespace BRIVOVAN
             {
                 String epc = data;
                 wordlen = wordlen + (epc.Length / 2);
-                String length = (epc.Length / 2).ToString("X4").Insert((2), " ");
+                String length = (epc.Length / 2).ToString("X4").Insert(2, " ");
                 for (Int32 count = 2; count < epc.Length; epc = epc.Insert(count, " "), count += 3) ;
 
                 membank = Write_conf["w_memorybank"].ToString("X2");
-                startaddr = Write_conf["w_start_word"].ToString("X4").Insert((2), " ");
-                numofwords = Write_conf["w_writelen_word"].ToString("X4").Insert((2), " ");
+                startaddr = Write_conf["w_start_word"].ToString("X4").Insert(2, " ");
+                numofwords = Write_conf["w_writelen_word"].ToString("X4").Insert(2, " ");
 
                 wordlen = wordlen + 5;
-                wordlen.ToString("X4").Insert((2), " ");
+                wordlen.ToString("X4").Insert(2, " ");
 
                 //共通
                 send = acc_pwd + " " + length + " " + epc + " " + membank + " " + startaddr + " " + numofwords + " " + writedata;
@@ -4269,8 +4269,8 @@ namespace BRIVOVAN
             double RSSI_I_dB = (20 * Math.Log10(RSSI_I)) - GAIN_I - 63;
             double RSSI_Q_dB = (20 * Math.Log10(RSSI_Q)) - GAIN_Q - 63;
 
-            double I_Mag = Math.Pow(10, (double)RSSI_I_dB / 20.0);
-            double Q_Mag = Math.Pow(10, (double)RSSI_Q_dB / 20.0);
+            double I_Mag = Math.Pow(10, RSSI_I_dB / 20.0);
+            double Q_Mag = Math.Pow(10, RSSI_Q_dB / 20.0);
 
             double RSSI = Math.Pow(I_Mag, 2) + Math.Pow(Q_Mag, 2);
             RSSI = Math.Sqrt(RSSI);
@@ -4562,7 +4562,7 @@ namespace BRIVOVAN
                                                 {
                                                     try
                                                     {
-                                                        recv_crc = Str_Recv.Substring((notification_index + item_length + 12), 4).Insert((2), " ");
+                                                        recv_crc = Str_Recv.Substring((notification_index + item_length + 12), 4).Insert(2, " ");
                                                         crc_data = Str_Recv.Substring((notification_index + 2), (item_length + 10));
                                                     }
                                                     catch (Exception ex)
