@@ -530,7 +530,7 @@ namespace BRIVOVAN
                             {
                                 field.Add(parts[0], Convert.ToInt32(parts[1]));
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
                                 field.Add(parts[0], 999);
                             }
@@ -551,7 +551,7 @@ namespace BRIVOVAN
                                 {
                                     field.Add(parts[0], Convert.ToInt32(parts[1]));
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     field.Add(parts[0], 999);
                                 }
@@ -1362,7 +1362,7 @@ namespace BRIVOVAN
                             inv_max_q = Convert.ToInt32(Response_Data[anticollision_response].Substring(14, 2), 16);
                             inv_min_q = Convert.ToInt32(Response_Data[anticollision_response].Substring(16, 2), 16);
                         }
-                        catch (Exception E)
+                        catch (Exception)
                         {
 
                         }
@@ -1670,10 +1670,6 @@ namespace BRIVOVAN
             List<string> cmd_tx = new List<string>();
             Dictionary<string, int> field = new Dictionary<string, int>();
             string tx_string;
-            int get_id_flg = Inventory_conf["get_id_flg"];
-            int get_rssi_flg = Inventory_conf["get_rssi_flg"];
-            int use_stoptimer = Inventory_conf["stop_timer"];
-            int use_stopcounter = Inventory_conf["stop_counter"];
             long wait_time = 0;
 
             if (Parameter != null)
@@ -1687,7 +1683,7 @@ namespace BRIVOVAN
                         {
                             field.Add(parts[0], Convert.ToInt32(parts[1]));
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             field.Add(parts[0], -1);
                         }
@@ -2174,9 +2170,6 @@ namespace BRIVOVAN
         public void Process_Module_Method(String Request, String Parameter)
         {
             List<string> cmd_tx = new List<string>();
-            DateTime dt_now = System.DateTime.Now;
-            String dt_now_str = dt_now.ToString("yyyy-MM-dd_HH-mm-ss");
-            int process_thrID = Thread.CurrentThread.ManagedThreadId;
             String parameter = "";
             String tx_string = "";
             String read_membank = "";
@@ -2327,7 +2320,6 @@ namespace BRIVOVAN
             DateTime dt_now = System.DateTime.Now;
             String dt_now_str = dt_now.ToString("yyyy-MM-dd_HH-mm-ss");
 
-            int process_thrID = Thread.CurrentThread.ManagedThreadId;
 
             if (SrlPrt.IsOpen)
             {
@@ -2502,7 +2494,7 @@ namespace BRIVOVAN
                                 {
                                     field.Add(parts[0], Convert.ToInt64(parts[1]));
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     field.Add(parts[0], -1);
                                 }
@@ -2550,7 +2542,7 @@ namespace BRIVOVAN
                                             {
                                                 field.Add(parts[0], Convert.ToInt64(parts[1]));
                                             }
-                                            catch (Exception e)
+                                            catch (Exception)
                                             {
                                                 field.Add(parts[0], -1);
                                             }
@@ -4038,8 +4030,6 @@ namespace BRIVOVAN
         // ReadCommand
         public static void Generate_Read_Command()
         {
-            List<string> cmd_tx = new List<string>();
-
             String send;
             String readdata;
             String membank;
@@ -4140,8 +4130,6 @@ namespace BRIVOVAN
         //WriteCommand
         public static void Generate_Write_Command()
         {
-            List<string> cmd_tx = new List<string>();
-
             String send;
 
             UInt32 w_accessPassword = Write_conf["w_access_password"];
@@ -4149,7 +4137,6 @@ namespace BRIVOVAN
 
             String writedata = w_writedata;
 
-            Int32 wordlen = 0;
             Int32 error_code;
             String error_text = "";
 
@@ -4157,28 +4144,19 @@ namespace BRIVOVAN
             String startaddr;
             String numofwords;
 
-            wordlen = wordlen + (writedata.Length / 2);
-
             for (Int32 count = 2; count < writedata.Length; writedata = writedata.Insert(count, " "), count += 3) ;
 
-            wordlen = wordlen + (acc_pwd.Length / 2);
             for (Int32 count = 2; count < acc_pwd.Length; acc_pwd = acc_pwd.Insert(count, " "), count += 3) ;
-
-            int buffer = wordlen;
 
             foreach (String data in TargetEPC_List)
             {
                 String epc = data;
-                wordlen = wordlen + (epc.Length / 2);
                 String length = (epc.Length / 2).ToString("X4").Insert(2, " ");
                 for (Int32 count = 2; count < epc.Length; epc = epc.Insert(count, " "), count += 3) ;
 
                 membank = Write_conf["w_memorybank"].ToString("X2");
                 startaddr = Write_conf["w_start_word"].ToString("X4").Insert(2, " ");
                 numofwords = Write_conf["w_writelen_word"].ToString("X4").Insert(2, " ");
-
-                wordlen = wordlen + 5;
-                wordlen.ToString("X4").Insert(2, " ");
 
                 //共通
                 send = acc_pwd + " " + length + " " + epc + " " + membank + " " + startaddr + " " + numofwords + " " + writedata;
@@ -4248,7 +4226,6 @@ namespace BRIVOVAN
                     w_Response_Data.Add(data + "," + "WRITE_ERROR" + error_text);
                     err_count++;
                 }
-                wordlen = buffer;
                 Response_Data.Clear();
             }
 
@@ -4414,7 +4391,7 @@ namespace BRIVOVAN
                     writeBytes = Gen_input_crcdata(tx_message);
                     SrlPrt.Write(writeBytes, 0, writeBytes.Length);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -4425,7 +4402,6 @@ namespace BRIVOVAN
 
         public void DataRecievedHandler()
         {
-            int procthrID = Thread.CurrentThread.ManagedThreadId;
             int Receivebyte = 0;
             int BytesToRead = 0;
             int timeout = 0;
@@ -4450,7 +4426,7 @@ namespace BRIVOVAN
                             {
                                 BytesToRead = SrlPrt.BytesToRead;
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {   //受信中にポートが閉じられた
                                 continue;
                             }
@@ -4463,7 +4439,7 @@ namespace BRIVOVAN
                                     {
                                         Receivebyte = SrlPrt.ReadByte();
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {  //TimeOut error
                                         break;
                                     }
@@ -4508,7 +4484,7 @@ namespace BRIVOVAN
                                                 Response_Data.Add(Str_Recv.Substring(response_index, item_length + 16));
                                                 Str_Recv = Str_Recv.Remove(response_index, item_length + 16);
                                             }
-                                            catch (Exception ex)
+                                            catch (Exception)
                                             {
 
                                             }
@@ -4565,7 +4541,7 @@ namespace BRIVOVAN
                                                         recv_crc = Str_Recv.Substring((notification_index + item_length + 12), 4).Insert(2, " ");
                                                         crc_data = Str_Recv.Substring((notification_index + 2), (item_length + 10));
                                                     }
-                                                    catch (Exception ex)
+                                                    catch (Exception)
                                                     {
                                                         recv_crc = "00 00";
                                                         crc_data = "FF FF";
@@ -4582,7 +4558,7 @@ namespace BRIVOVAN
                                                             Notification_Data.Add(Str_Recv.Substring(notification_index, item_length + 16));
                                                             Str_Recv = Str_Recv.Substring(notification_index + item_length + 16);
                                                         }
-                                                        catch (Exception ex)
+                                                        catch (Exception)
                                                         {
 
                                                         }
@@ -4594,7 +4570,7 @@ namespace BRIVOVAN
                                                         {
                                                             Str_Recv = Str_Recv.Remove(0);
                                                         }
-                                                        catch (Exception ex)
+                                                        catch (Exception)
                                                         {
                                                         }
                                                         Console.WriteLine("Str_Recvクリア" + Str_Recv);
@@ -4746,11 +4722,9 @@ namespace BRIVOVAN
 
         public bool InitHttpApi(string comport)
         {
-            String Comport_name = comport;
-
             SrlPrt = new System.IO.Ports.SerialPort()
             {
-                PortName = Comport_name,
+                PortName = comport,
                 BaudRate = 115200,
                 DataBits = 8,
                 Parity = Parity.None,
@@ -4785,7 +4759,6 @@ namespace BRIVOVAN
         public void ProcessHttpApi(String url, ref String response)
         {
 
-            int cnt = 0;
             string jsondata = "";
             string[] URL_parts = url.Split('?');
             string[] slice_URL_data = URL_parts[0].Split('/');
@@ -4799,10 +4772,6 @@ namespace BRIVOVAN
             else
             {
                 Argument = null;
-            }
-            foreach (string part in slice_URL_data)
-            {
-                cnt++;
             }
 
             if (URL_length > 2)
