@@ -925,7 +925,6 @@ namespace BRIVOVAN
                 case "008setconfig":
                     if (field.ContainsKey("powerlevel"))
                     {
-                        //優先度 1
                         if ((field["powerlevel"] >= 130 && field["powerlevel"] <= 230))
                         {
                             inv_powerlevel = field["powerlevel"];
@@ -944,7 +943,6 @@ namespace BRIVOVAN
                     }
 
 
-                    //優先度 1
                     if (field.ContainsKey("dwelltime"))
                     {
                         if ((field["dwelltime"] >= 10 && field["dwelltime"] <= 4000))
@@ -1793,7 +1791,7 @@ namespace BRIVOVAN
                     cmd_tx.Add(Generate_Tx_String("37", null));
                     break;
 
-                // Status
+                // 1time
                 case "017start_1time":
                     if (!ReaderStatus.Equals("stopped")&&(ReaderStatus.Equals("started_inventory")==false))
                     {
@@ -1818,7 +1816,7 @@ namespace BRIVOVAN
 
                     break;
 
-                // Counte
+                // Clear
                 case "018clearlist":
                     Clear_TagList();
                     break;
@@ -1926,7 +1924,6 @@ namespace BRIVOVAN
                     inventory_param_apply = "";
                     inventory_param_err = "";
 
-                    // Status
                     break;
                 case "013start":
                     wait_time = GetTickCount();
@@ -2025,7 +2022,7 @@ namespace BRIVOVAN
                     response = header + each + footer_before;
                     break;
 
-                // Counter
+                // Status
                 case "015status":
                     if (Read_comp == 1)
                     {
@@ -2055,7 +2052,7 @@ namespace BRIVOVAN
                     Response_Data.Clear();
                     break;
 
-                // Clear
+                // Stop
                 case "016stop":
                     wait_time = GetTickCount();
                     while (true)
@@ -2094,7 +2091,7 @@ namespace BRIVOVAN
                     Response_Data.Clear();
                     break;
 
-                // 1Second
+                // 1time
                 case "017start_1time":
                     wait_time = GetTickCount();
                     while (true)
@@ -2228,11 +2225,11 @@ namespace BRIVOVAN
                 case "098beep_buzzer":
                     if ((ReaderStatus.Contains("stopped") || (ReaderStatus.Equals("started_inventory")) || (ReaderStatus.Equals("started_access_read"))))
                     {
-                        UInt32 TimeNow = 0;
+                        UInt32 remaining_time = 0;
                         UInt32 runtime = ((UInt32)((DateTime.UtcNow.Ticks - DateTime.Parse("1970-01-01 00:00:00").Ticks) / 10000000) - TS_inventory_started);
                         if (runtime <= Inventory_conf["stop_timer"])
                         {
-                            TimeNow = (UInt32)Inventory_conf["stop_timer"] - runtime;
+                            remaining_time = (UInt32)Inventory_conf["stop_timer"] - runtime;
                         }
 
                         int remaining_count = 0;
@@ -2253,7 +2250,7 @@ namespace BRIVOVAN
 
                         if (ReaderStatus.Equals("started_inventory"))
                         {
-                            tx_string = "C0 " + Inventory_conf["get_rssi_flg"].ToString("X2") + " 08 " + remaining_count.ToString("X2") + " " + TimeNow.ToString("X2") + " 00 00";
+                            tx_string = "C0 " + Inventory_conf["get_rssi_flg"].ToString("X2") + " 08 " + remaining_count.ToString("X2") + " " + remaining_time.ToString("X2") + " 00 00";
                             cmd_tx.Add(Generate_Tx_String("3A", tx_string));
                         }
                         else if (ReaderStatus.Equals("started_access_read"))
@@ -2276,7 +2273,7 @@ namespace BRIVOVAN
                                     read_membank = "C0 ";
                                     break;
                             }
-                            tx_string = read_membank + Inventory_conf["get_rssi_flg"].ToString("X2") + " 0F " + remaining_count.ToString("X2") + " " + TimeNow.ToString("X2") + " 00 00";
+                            tx_string = read_membank + Inventory_conf["get_rssi_flg"].ToString("X2") + " 0F " + remaining_count.ToString("X2") + " " + remaining_time.ToString("X2") + " 00 00";
                             cmd_tx.Add(Generate_Tx_String("3A", tx_string));
                         }
 
@@ -2951,7 +2948,7 @@ namespace BRIVOVAN
                     cmd_tx.Add(Generate_Tx_String("37", null));
                     break;
 
-                // Status
+                // Clear
                 case "028clearlist":
                 case "038clearlist":
                 case "048clearlist":
